@@ -1338,6 +1338,11 @@ public class DetailedMelrerexWindow : Window
             {
                 return;
             }
+            // Load() reads the file again, so every table is emptied first and no row is added twice.
+            foreach (var t in _tables.Values)
+            {
+                t.Clear();
+            }
             foreach (var m in _definition.Modules)
             {
                 if (!payload.TryGetValue(m.Key, out var rows))
