@@ -1439,7 +1439,7 @@ public class DetailedMelrerexWindow : Window
         var path = Path.Combine(dir, name);
         var table = _tables[_currentModule.Key];
         // Encoding.UTF8 writes a byte order mark. The header row uses field labels, while the data
-        // rows hold raw values in table column order.
+        // rows hold the stored values in table column order.
         using var writer = new StreamWriter(path, false, Encoding.UTF8);
         writer.WriteLine(string.Join(";", table.Columns.Cast<DataColumn>().Select(c => GetColumnHeader(_currentModule, c.ColumnName))));
         foreach (DataRow row in table.Rows)
@@ -1448,8 +1448,10 @@ public class DetailedMelrerexWindow : Window
             {
                 continue;
             }
-            // Values are joined with ";" exactly as stored.
-            writer.WriteLine(string.Join(";", table.Columns.Cast<DataColumn>().Select(c => row[c]?.ToString() ?? "")));
+            // Values are joined with ";". A value holding ";", a quote or a line break is quoted
+            // with its quotes doubled, so it stays in its own column and row.
+            writer.WriteLine(string.Join(";", table.Columns.Cast<DataColumn>().Select(c => row[c]?.ToString() ?? "")
+                .Select(v => v.IndexOfAny(new[] { ';', '"', '\r', '\n' }) >= 0 ? "\"" + v.Replace("\"", "\"\"") + "\"" : v)));
         }
         AddAudit("CSV rapor: " + name);
         MessageBox.Show("Rapor: " + path);
