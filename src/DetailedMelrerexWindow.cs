@@ -544,8 +544,8 @@ public class DetailedMelrerexWindow : Window
                 Padding = new Thickness(18),
                 Margin = new Thickness(0, 0, 0, 10)
             };
-            var sp = new DockPanel();
-            row.Child = sp;
+            var dock = new DockPanel();
+            row.Child = dock;
             var right = new TextBlock
             {
                 Text = $"{_tables[m.Key].Rows.Count} kayit",
@@ -554,8 +554,8 @@ public class DetailedMelrerexWindow : Window
                 VerticalAlignment = VerticalAlignment.Center
             };
             DockPanel.SetDock(right, Dock.Right);
-            sp.Children.Add(right);
-            sp.Children.Add(new TextBlock
+            dock.Children.Add(right);
+            dock.Children.Add(new TextBlock
             {
                 Text = m.Title + "  |  " + m.WorkflowHint,
                 Foreground = Brushes.White,
